@@ -1,0 +1,32 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace DortaTor.Pages
+{
+    public sealed partial class GamesPage : Page
+    {
+        public global::System.Collections.Generic.IReadOnlyList<global::DortaTor.Models.GameFilterOption> Options
+        {
+            get => _filterService.Options;
+        }
+
+        /// <summary>
+        /// Set before InitializeComponent runs, so Options can be read.
+        /// </summary>
+        private readonly Services.GameFilterService _filterService = Services.GameFilterService.Instance;
+
+        public GamesPage()
+        {
+            this.InitializeComponent();
+        }
+
+        private void GameToggle_Changed(object sender, RoutedEventArgs e)
+        {
+            // Switches lacking a string Tag are ignored, so SetEnabled never gets a null key.
+            if (sender is ToggleSwitch toggle && toggle.Tag is string key)
+            {
+                _filterService.SetEnabled(key, toggle.IsOn);
+            }
+        }
+    }
+}
