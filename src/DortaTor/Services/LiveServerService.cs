@@ -1294,7 +1294,7 @@ public sealed class LiveServerService
         return value;
     }
 
-    private static string GetGameLabel(string gameKey)
+    internal static string GetGameLabel(string gameKey)
     {
         return gameKey switch
         {
