@@ -123,7 +123,7 @@ public sealed class LiveServerService
 
     private static async Task<IReadOnlyList<LiveServer>> LoadW3dServersAsync(CancellationToken cancellationToken)
     {
-        var payload = await Http.GetFromJsonAsync<List<W3dListing>>(W3dUrl, cancellationToken);
+        var payload = await Http.GetFromJsonAsync<List<W3dListing>>(ServiceAddress.Resolve(W3dUrl), cancellationToken);
         if (payload is null)
         {
             return Array.Empty<LiveServer>();
@@ -214,7 +214,7 @@ public sealed class LiveServerService
         // Otherwise the exception propagates and LoadAsync records it.
         try
         {
-            wolApiServers = await Http.GetFromJsonAsync<List<CncNetServer>>(WolUrl, cancellationToken);
+            wolApiServers = await Http.GetFromJsonAsync<List<CncNetServer>>(ServiceAddress.Resolve(WolUrl), cancellationToken);
         }
         catch when (listedServers.Count > 0)
         {
@@ -356,7 +356,7 @@ public sealed class LiveServerService
         // replace the channel name taken from HTML.
         try
         {
-            var htmlHint = await Http.GetStringAsync(XwisHtmlUrl, cancellationToken);
+            var htmlHint = await Http.GetStringAsync(ServiceAddress.Resolve(XwisHtmlUrl), cancellationToken);
             foreach (var item in ParseHtmlWolServers(htmlHint))
             {
                 MergeListedServer(combined, item);
@@ -368,7 +368,7 @@ public sealed class LiveServerService
 
         try
         {
-            var pureHint = await Http.GetStringAsync(XwisPureUrl, cancellationToken);
+            var pureHint = await Http.GetStringAsync(ServiceAddress.Resolve(XwisPureUrl), cancellationToken);
             foreach (var item in ParsePureWolServers(pureHint))
             {
                 MergeListedServer(combined, item);

@@ -16,7 +16,7 @@ public sealed class UpdateService
     {
         try
         {
-            using var response = await _httpClient.GetAsync(UpdateManifestUrl, cancellationToken);
+            using var response = await _httpClient.GetAsync(ServiceAddress.Resolve(UpdateManifestUrl), cancellationToken);
             response.EnsureSuccessStatusCode();
 
             await using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
