@@ -10,7 +10,7 @@ namespace DortaTor;
 /// </summary>
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IApplicationOverrides")]
 [global::WinRT.WinRTExposedType(typeof(global::WinRT.LauncherVtableClasses.DortaTor_AppWinRTTypeDetails))]
-public class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+public partial class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
 {
     private Window _window;
 
@@ -32,66 +32,4 @@ public class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.X
         MainWindowInstance = _window;
         _window.Activate();
     }
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-            return;
-
-        _contentLoaded = true;
-
-        // Resources
-        System.Uri resourceLocator = new System.Uri("ms-appx:///App.xaml");
-        global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator);
-    }
-
-    /// <summary>
-    /// Creates the Microsoft.UI.Xaml.Markup.IXamlMetadataProvider AppProvider lazily.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    private DortaTor.Launcher_XamlTypeInfo.XamlMetaDataProvider _AppProvider
-    {
-        // Created on the first GetXamlType or GetXmlnsDefinitions call; all three metadata methods
-        // then share this one provider.
-        get
-        {
-            if(__appProvider == null)
-            {
-                __appProvider = new DortaTor.Launcher_XamlTypeInfo.XamlMetaDataProvider();
-            }
-            return __appProvider;
-        }
-    }
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    public Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(global::System.Type type)
-    {
-        return _AppProvider.GetXamlType(type);
-    }
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    public Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(string fullName)
-    {
-        return _AppProvider.GetXamlType(fullName);
-    }
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    public Microsoft.UI.Xaml.Markup.XmlnsDefinition[] GetXmlnsDefinitions()
-    {
-        return _AppProvider.GetXmlnsDefinitions();
-    }
-    /// <summary>
-    /// Guards InitializeComponent so App.xaml is loaded at most once, even if the method is called
-    /// again.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    private bool _contentLoaded;
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2602")]
-    private DortaTor.Launcher_XamlTypeInfo.XamlMetaDataProvider __appProvider;
 }
