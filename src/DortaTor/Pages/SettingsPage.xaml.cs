@@ -59,7 +59,7 @@ public sealed partial class SettingsPage : Page, IRefreshablePage
         RequestAutoSave();
     }
 
-    private void OnToggleChanged(object sender, RoutedEventArgs e)
+    private void OnSettingChanged(object sender, RoutedEventArgs e)
     {
         if (_isReloading)
         {
@@ -70,16 +70,6 @@ public sealed partial class SettingsPage : Page, IRefreshablePage
     }
 
     private void OnTextChanged(object sender, TextChangedEventArgs e)
-    {
-        if (_isReloading)
-        {
-            return;
-        }
-
-        RequestAutoSave();
-    }
-
-    private void OnPasswordChanged(object sender, RoutedEventArgs e)
     {
         if (_isReloading)
         {
