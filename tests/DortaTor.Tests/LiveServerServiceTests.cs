@@ -97,9 +97,7 @@ public sealed class LiveServerServiceTests
     public async Task LoadAsync_InWolMode_ListsTheSignInHelpersServers()
     {
         var helper = Path.Combine(AppContext.BaseDirectory, "bin", "Debug", "WolAuthHelper.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(helper)!);
-        File.Copy(TestEnvironment.StubPath("WolAuthHelper", "WolAuthHelper.sh"), helper, overwrite: true);
-        File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var workingFolder = Directory.GetCurrentDirectory();
         var serversFile = Path.Combine(TestEnvironment.NewTempFolder(), "servers.txt");
         File.WriteAllLines(serversFile,
         [
@@ -112,6 +110,12 @@ public sealed class LiveServerServiceTests
 
         try
         {
+            // A helper below the working directory, outside the app's folders, is never started.
+            Directory.SetCurrentDirectory(TestEnvironment.NewTempFolder());
+            InstallHelper(Path.Combine(Directory.GetCurrentDirectory(), "bin", "Debug", "WolAuthHelper.exe"));
+            Assert.DoesNotContain((await new LiveServerService().LoadAsync()).Servers, server => server.Hostname == "Pedestal Wars");
+
+            InstallHelper(helper);
             var servers = (await new LiveServerService().LoadAsync()).Servers;
 
             var pedestal = Assert.Single(servers, server => server.Hostname == "Pedestal Wars");
@@ -125,8 +129,16 @@ public sealed class LiveServerServiceTests
         }
         finally
         {
+            Directory.SetCurrentDirectory(workingFolder);
             File.Delete(helper);
             new LauncherConfigService().Save(new LauncherConfig());
         }
+    }
+
+    private static void InstallHelper(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Copy(TestEnvironment.StubPath("WolAuthHelper", "WolAuthHelper.sh"), path, overwrite: true);
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 }

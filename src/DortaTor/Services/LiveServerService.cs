@@ -569,8 +569,9 @@ public sealed class LiveServerService
     }
 
     /// <summary>
-    /// Yields the base and current directories and up to 7 ancestors of each, 8 levels per start,
-    /// without duplicates. The first root containing any candidate path wins.
+    /// Yields the app's base directory and up to 7 of its ancestors, 8 levels, without
+    /// duplicates. The working directory is not probed, so no helper placed there gets the WOL
+    /// credentials. The first root containing any candidate path wins.
     /// </summary>
     private static IEnumerable<string> EnumerateProbeRoots()
     {
@@ -578,8 +579,7 @@ public sealed class LiveServerService
 
         foreach (var start in new[]
         {
-            AppContext.BaseDirectory,
-            Directory.GetCurrentDirectory()
+            AppContext.BaseDirectory
         })
         {
             if (string.IsNullOrWhiteSpace(start))
