@@ -13,6 +13,7 @@ public sealed partial class DevPage : Page, IRefreshablePage
     private int _editingServerIndex = -1;
     private bool _isReloading;
     private int _saveRequestVersion;
+    private bool _savePending;
 
     public ObservableCollection<SavedServer> SavedServers { get; } = [];
 
@@ -80,6 +81,16 @@ public sealed partial class DevPage : Page, IRefreshablePage
             return;
         }
 
+        if (_savePending && _editingServerIndex >= 0 && _editingServerIndex != SavedListView.SelectedIndex)
+        {
+            // Edits still waiting for their save belong to the server edited until now. Saving
+            // them selects that server again, so the new choice is then selected once more.
+            var chosenIndex = SavedListView.SelectedIndex;
+            SaveCurrentValues();
+            SavedListView.SelectedIndex = chosenIndex;
+            return;
+        }
+
         _isReloading = true;
         _editingServerIndex = SavedListView.SelectedIndex;
         _config.SelectedServerIndex = _editingServerIndex;
@@ -92,6 +103,12 @@ public sealed partial class DevPage : Page, IRefreshablePage
 
     private void OnAddClicked(object sender, RoutedEventArgs e)
     {
+        // Edits still waiting for their save are saved before the boxes are cleared.
+        if (_savePending)
+        {
+            SaveCurrentValues();
+        }
+
         // Clearing the selection here means the next auto-save appends a new entry instead of
         // overwriting one.
         _isReloading = true;
@@ -131,6 +148,7 @@ public sealed partial class DevPage : Page, IRefreshablePage
         // Debounce: each edit bumps the version, and only the request still holding the latest
         // version saves after the delay.
         var requestVersion = ++_saveRequestVersion;
+        _savePending = true;
         _ = SaveAfterDelayAsync(requestVersion);
     }
 
@@ -138,7 +156,7 @@ public sealed partial class DevPage : Page, IRefreshablePage
     {
         // Edits typed within 350 ms of each other collapse into one save.
         await Task.Delay(350);
-        if (requestVersion != _saveRequestVersion || _isReloading)
+        if (requestVersion != _saveRequestVersion || _isReloading || !_savePending)
         {
             return;
         }
@@ -148,6 +166,7 @@ public sealed partial class DevPage : Page, IRefreshablePage
 
     private void SaveCurrentValues()
     {
+        _savePending = false;
         // Values are clamped, not rejected. For example, "7" becomes 4, "0" becomes 1, "abc"
         // becomes 1, and a delay of "-5" becomes 0 while an empty delay becomes 1200.
         _config.DevLaunchCount = ParseInt(ClientCountBox.Text, 1, 1, 4);

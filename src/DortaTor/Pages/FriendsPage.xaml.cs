@@ -32,7 +32,6 @@ public sealed partial class FriendsPage : Page, IRefreshablePage
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         AppServices.LiveMonitor.ServersUpdated -= OnServersUpdated;
-        Unloaded -= OnUnloaded;
     }
 
     public async Task RefreshPageAsync()

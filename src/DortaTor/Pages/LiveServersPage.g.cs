@@ -27,11 +27,12 @@ namespace DortaTor.Pages
             InitializeComponent();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
-            _filterService.FiltersChanged += OnFiltersChanged;
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
+            _filterService.FiltersChanged += OnFiltersChanged;
+
             if (_loaded)
                 return;
 
@@ -65,7 +66,6 @@ namespace DortaTor.Pages
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             _filterService.FiltersChanged -= OnFiltersChanged;
-            Unloaded -= OnUnloaded;
         }
 
         private void OnFiltersChanged(object sender, EventArgs e)

@@ -28,11 +28,13 @@ namespace DortaTor.Pages
             InitializeComponent();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
-            _filterService.FiltersChanged += OnFiltersChanged;
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // OnUnloaded removes this handler, so each load adds it again.
+            _filterService.FiltersChanged += OnFiltersChanged;
+
             // Loaded can fire again when the page re-enters the tree; only the first one fetches.
             if (_loaded)
             {
@@ -121,7 +123,6 @@ namespace DortaTor.Pages
             // The filter service is a shared instance, so its handler is removed here to stop it
             // holding this page.
             _filterService.FiltersChanged -= OnFiltersChanged;
-            Unloaded -= OnUnloaded;
         }
 
         private void OnFiltersChanged(object? sender, EventArgs e)

@@ -28,11 +28,13 @@ public sealed partial class SearchPage : Page, IRefreshablePage
         InitializeComponent();
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
-        _filterService.FiltersChanged += OnFiltersChanged;
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        // OnUnloaded removes this handler, so each load adds it again.
+        _filterService.FiltersChanged += OnFiltersChanged;
+
         // Loaded can fire again when the page re-enters the tree, so data is fetched only on the
         // first load. Later reloads go through RefreshPageAsync.
         if (_loaded)
@@ -220,7 +222,6 @@ public sealed partial class SearchPage : Page, IRefreshablePage
         // The filter service is a shared instance, so unsubscribing here stops it from keeping
         // this page alive and calling ApplyFilter on it after unload.
         _filterService.FiltersChanged -= OnFiltersChanged;
-        Unloaded -= OnUnloaded;
     }
 
     private void OnFiltersChanged(object? sender, EventArgs e)

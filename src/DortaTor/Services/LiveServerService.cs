@@ -798,9 +798,7 @@ public sealed class LiveServerService
 
         if (tail.Length > 0)
         {
-            // '0' is included in the trim set, so digits 0 at either end of the name are removed
-            // as well.
-            tail = tail.Trim(' ', '\t', '\r', '\n', '\'', '`', '.', ',', '-', '/', '0');
+            tail = tail.Trim(' ', '\t', '\r', '\n', '\'', '`', '.', ',', '-', '/');
         }
 
         return string.IsNullOrWhiteSpace(tail) ? StripChannelPrefix(channelName) : tail;

@@ -48,6 +48,14 @@ public sealed class UpdateService
                 manifest.InstallerUrl.Trim(),
                 manifest.Notes?.Trim());
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (JsonException)
+        {
+            return UpdateCheckResult.Failed(CurrentVersion, "Update information is invalid.");
+        }
         catch
         {
             return UpdateCheckResult.Failed(CurrentVersion, "Unable to reach the update server right now.");
