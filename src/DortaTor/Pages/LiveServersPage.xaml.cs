@@ -48,7 +48,7 @@ namespace DortaTor.Pages
             {
                 LiveServerLoadResult result = await _serverService.LoadAsync(CancellationToken.None);
                 _allServers = result.Servers.ToList();
-                ApplyGameFilter();
+                ApplyFilter();
                 SetStatus(string.Empty);
             }
             catch
@@ -70,7 +70,7 @@ namespace DortaTor.Pages
 
         private void OnFiltersChanged(object sender, EventArgs e)
         {
-            DispatcherQueue.TryEnqueue(ApplyGameFilter);
+            DispatcherQueue.TryEnqueue(ApplyFilter);
         }
 
         private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -78,10 +78,10 @@ namespace DortaTor.Pages
             if (!_loaded)
                 return;
 
-            ApplyGameFilter();
+            ApplyFilter();
         }
 
-        private void ApplyGameFilter()
+        private void ApplyFilter()
         {
             string search = SearchTextBox.Text?.Trim() ?? string.Empty;
             IEnumerable<LiveServer> filtered = _allServers.Where(server => _filterService.Matches(server.Game) && MatchesSearch(server, search));
