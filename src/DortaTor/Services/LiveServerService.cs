@@ -356,8 +356,8 @@ public sealed class LiveServerService
         // replace the channel name taken from HTML.
         try
         {
-            var htmlHint = await Http.GetStringAsync(ServiceAddress.Resolve(XwisHtmlUrl), cancellationToken);
-            foreach (var item in ParseHtmlWolServers(htmlHint))
+            var htmlPage = await Http.GetStringAsync(ServiceAddress.Resolve(XwisHtmlUrl), cancellationToken);
+            foreach (var item in ParseHtmlWolServers(htmlPage))
             {
                 MergeListedServer(combined, item);
             }
@@ -368,8 +368,8 @@ public sealed class LiveServerService
 
         try
         {
-            var pureHint = await Http.GetStringAsync(ServiceAddress.Resolve(XwisPureUrl), cancellationToken);
-            foreach (var item in ParsePureWolServers(pureHint))
+            var pureListing = await Http.GetStringAsync(ServiceAddress.Resolve(XwisPureUrl), cancellationToken);
+            foreach (var item in ParsePureWolServers(pureListing))
             {
                 MergeListedServer(combined, item);
             }
@@ -463,13 +463,13 @@ public sealed class LiveServerService
             // Uses the second field as the channel when it starts with '#'. Otherwise the channel
             // is built as '#' + the first field.
             var channelName = rawName.StartsWith("#", StringComparison.Ordinal) ? rawName : "#" + prefix;
-            var udpDisplayName = prefix;
-            if (string.IsNullOrWhiteSpace(udpDisplayName))
+            var displayName = prefix;
+            if (string.IsNullOrWhiteSpace(displayName))
             {
-                udpDisplayName = StripChannelPrefix(channelName);
+                displayName = StripChannelPrefix(channelName);
             }
 
-            var normalizedName = NormalizeServerName(udpDisplayName);
+            var normalizedName = NormalizeServerName(displayName);
             if (string.IsNullOrWhiteSpace(normalizedName) || !seenNames.Add(normalizedName))
             {
                 continue;
@@ -478,7 +478,7 @@ public sealed class LiveServerService
             items.Add(new WolListedServer
             {
                 ChannelName = channelName,
-                DisplayName = udpDisplayName
+                DisplayName = displayName
             });
         }
 
@@ -1175,7 +1175,7 @@ public sealed class LiveServerService
             var snapshot = new ServerRosterSnapshot
             {
                 NormalizedName = NormalizeServerName(server.Hostname),
-                DisplayMap = NormalizeMapName(server.Map),
+                NormalizedMap = NormalizeMapName(server.Map),
                 PlayerCount = server.PlayerCount,
                 Players = server.Players.Select(ClonePlayer).ToArray(),
                 Teams = server.Teams.Select(CloneTeam).ToArray()
@@ -1205,12 +1205,12 @@ public sealed class LiveServerService
 
     private static IEnumerable<string> GetRosterCacheKeys(LiveServer server)
     {
-        var ipKey = BuildKey(server);
-        if (!string.IsNullOrWhiteSpace(ipKey))
+        var serverKey = BuildKey(server);
+        if (!string.IsNullOrWhiteSpace(serverKey))
         {
             // BuildKey is a bare name when there is no IP and no channel, so this key is then
             // prefixed "key:" around a name.
-            yield return $"key:{ipKey}";
+            yield return $"key:{serverKey}";
         }
 
         var normalizedName = NormalizeServerName(server.Hostname);
@@ -1227,7 +1227,7 @@ public sealed class LiveServerService
             return false;
         }
 
-        if (!MapsLookCompatible(server.Map, snapshot.DisplayMap))
+        if (!MapsLookCompatible(server.Map, snapshot.NormalizedMap))
         {
             return false;
         }
@@ -1411,7 +1411,7 @@ public sealed class LiveServerService
     private sealed class ServerRosterSnapshot
     {
         public string NormalizedName { get; init; } = string.Empty;
-        public string DisplayMap { get; init; } = string.Empty;
+        public string NormalizedMap { get; init; } = string.Empty;
         public int PlayerCount { get; init; }
         public IReadOnlyList<LivePlayer> Players { get; init; } = Array.Empty<LivePlayer>();
         public IReadOnlyList<LiveTeam> Teams { get; init; } = Array.Empty<LiveTeam>();
