@@ -1,6 +1,5 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
-using DortaTor.Launcher_XamlTypeInfo;
 
 namespace DortaTor;
 
@@ -10,7 +9,7 @@ namespace DortaTor;
 /// </summary>
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IApplicationOverrides")]
 [global::WinRT.WinRTExposedType(typeof(global::WinRT.LauncherVtableClasses.DortaTor_AppWinRTTypeDetails))]
-public partial class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+public partial class App : Application, IXamlMetadataProvider
 {
     private Window _window;
 

@@ -1,11 +1,13 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using DortaTor.Models;
+using DortaTor.Services;
 
 namespace DortaTor.Pages
 {
     public sealed partial class GamesPage : Page
     {
-        public global::System.Collections.Generic.IReadOnlyList<global::DortaTor.Models.GameFilterOption> Options
+        public IReadOnlyList<GameFilterOption> Options
         {
             get => _filterService.Options;
         }
@@ -13,7 +15,7 @@ namespace DortaTor.Pages
         /// <summary>
         /// Set before InitializeComponent runs, so Options can be read.
         /// </summary>
-        private readonly Services.GameFilterService _filterService = Services.GameFilterService.Instance;
+        private readonly GameFilterService _filterService = GameFilterService.Instance;
 
         public GamesPage()
         {
